@@ -191,7 +191,7 @@ class Job
         Util.RunLog(Tool("expand.exe"), "-F:products.xml \"" + cab + "\" \"" + Src + "\"");
         if (!File.Exists(xml)) throw Fail("이미지 목록(products.xml)을 풀지 못했습니다.");
         // The edition's own file first, else the consumer file that holds most editions.
-        XElement f = XDocument.Load(xml).Descendants("File")
+        XElement f = XDocument.Parse(File.ReadAllText(xml)).Descendants("File")
             .Where(e => Eq(e, "LanguageCode", Lang) && Eq(e, "Architecture", "x64") && ((string)e.Element("FileName") ?? "").EndsWith(".esd", StringComparison.OrdinalIgnoreCase))
             .OrderBy(e => Eq(e, "Edition", Edition) ? 0 : Eq(e, "Edition", "Professional") ? 1 : 2).FirstOrDefault();
         if (f == null) throw Fail("목록에 " + Lang + " 언어의 64비트 이미지가 없습니다.");
@@ -433,14 +433,15 @@ class Job
         string bcd = Tool("bcdedit.exe"), part = Work.Substring(0, 2), o;
         Util.Run(bcd, "/create {ramdiskoptions} /d \"CyreDex ramdisk\"", out o, 60000);
         Bcd("/set {ramdiskoptions} ramdisksdidevice partition=" + part);
-        Bcd("/set {ramdiskoptions} ramdisksdipath \\boot\\boot.sdi");
+        Bcd("/set {ramdiskoptions} ramdisksdipath \"\\boot\\boot.sdi\"");
         Match m = Regex.Match(Bcd("/create /d \"CyreDex 설치\" /application osloader"), @"\{[0-9a-fA-F-]{36}\}");
         if (!m.Success) throw Fail("부팅 항목을 만들지 못했습니다.");
         File.WriteAllText(BootIdFile, m.Value);
         string dev = "ramdisk=[" + part + "]\\sources\\boot.wim,{ramdiskoptions}";
-        foreach (string s in new[] { "device " + dev, "osdevice " + dev, "path \\windows\\system32\\boot\\" + (Pc.Uefi ? "winload.efi" : "winload.exe"),
-            "systemroot \\windows", "winpe yes", "detecthal yes" })
-            Bcd("/set " + m.Value + " " + s);
+        // Values in quotes, which keep their backslashes on every platform.
+        string[][] sets = { new[] { "device", dev }, new[] { "osdevice", dev }, new[] { "path", "\\windows\\system32\\boot\\" + (Pc.Uefi ? "winload.efi" : "winload.exe") },
+            new[] { "systemroot", "\\windows" }, new[] { "winpe", "yes" }, new[] { "detecthal", "yes" } };
+        foreach (string[] v in sets) Bcd("/set " + m.Value + " " + v[0] + " \"" + v[1] + "\"");
         Bcd("/bootsequence " + m.Value);
         Log.W("부팅 항목: " + m.Value);
     }
