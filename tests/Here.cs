@@ -30,7 +30,10 @@ class Here : IDisposable
     {
         Directory.CreateDirectory(Dir);
         Environment.CurrentDirectory = Dir;
-        Process.Start("ln", "-s " + Path.Combine(Stubs, "WindowsPowerShell") + " WindowsPowerShell").WaitForExit();
+        // Mono finds PowerShell's path under this directory with slashes and starts it with backslashes.
+        Directory.CreateDirectory("WindowsPowerShell/v1.0");
+        foreach (string n in new[] { "WindowsPowerShell/v1.0/powershell.exe", @"'WindowsPowerShell\v1.0\powershell.exe'" })
+            Process.Start("ln", "-s " + Path.Combine(Stubs, "bin", "powershell.exe") + " " + n).WaitForExit();
     }
 
     public string Write(string name, string text)
@@ -77,7 +80,6 @@ class Here : IDisposable
     {
         foreach (Process p in servers) try { p.Kill(); } catch { }
         Environment.CurrentDirectory = before;
-        // rm does not follow the link to stubs/, which Directory.Delete may.
         if (Environment.GetEnvironmentVariable("KEEP") == null) Process.Start("rm", "-rf " + Dir).WaitForExit();
     }
 }

@@ -133,6 +133,15 @@ public class JobTests
             Assert.StartsWith("WindowsPE|Microsoft Windows Recovery", h.Read(@"W:\/sources/boot.wim"));
             Assert.True(File.Exists("recovery/Winre.wim"));
             Assert.Equal("set IMG=sources\\install.wim\r\nset IDX=2\r\n", h.Read(@"W:\/cyredex_ws.cmd"));
+
+            // An ISO (a ZIP for the PowerShell stand-in) is mounted, its sources copied and dismounted.
+            h.Write("iso/sources/install.esd", "Core|Windows 11 Home\nProfessional|Windows 11 Pro\n");
+            h.Write("iso/sources/boot.wim", "WindowsPE|Microsoft Windows PE (amd64)\n");
+            Process.Start("python3", "-m zipfile -c win.iso iso/sources").WaitForExit();
+            NewJob("Professional", false, Path.GetFullPath("win.iso")).Run();
+            Assert.Equal(h.Read("iso/sources/boot.wim"), h.Read(@"W:\/sources/iso_boot.wim"));
+            Assert.Equal("set IMG=sources\\install.esd\r\nset IDX=2\r\n", h.Read(@"W:\/cyredex_ws.cmd"));
+            Assert.False(Directory.Exists(@"E:\"));
         }
     }
 }
