@@ -268,11 +268,9 @@ class Job
     {
         if (Util.Online()) return;
         NeedNet(true);
+        Say("인터넷에 연결되지 않았습니다. [Wi-Fi 연결 열기]로 연결해 주세요.");
         while (!Util.Online())
-        {
-            Say("인터넷에 연결되지 않았습니다. [Wi-Fi 연결 열기]로 연결해 주세요.");
             for (int i = 0; i < 30; i++) { Check(); Thread.Sleep(100); }
-        }
         NeedNet(false);
     }
 
@@ -283,7 +281,8 @@ class Job
         string ps = Tool(@"WindowsPowerShell\v1.0\powershell.exe"), o;
         Say("ISO 파일을 여는 중...");
         Util.Run(ps, "-NoProfile -Command \"(Mount-DiskImage -ImagePath '" + LocalImage + "' -PassThru | Get-Volume).DriveLetter\"", out o, 120000);
-        string letter = o.Trim();
+        // The drive letter is the last line; PowerShell may print warnings before it.
+        string letter = o.Trim().Split('\n').Last().Trim();
         if (!Regex.IsMatch(letter, "^[A-Z]$")) throw Fail("ISO 파일을 열지 못했습니다. " + letter);
         try
         {
