@@ -129,7 +129,8 @@ static class License
             r.Ok = a["ok"] == "1";
             r.Msg = a.TryGetValue("msg", out v) ? v : (r.Ok ? "확인됨" : "사용할 수 없는 키입니다.");
             r.Resume = a.TryGetValue("resume", out v) && v == "1";
-            if (a.TryGetValue("left", out v)) int.TryParse(v, out r.Left);
+            int left;
+            if (a.TryGetValue("left", out v) && int.TryParse(v, out left)) r.Left = left;
         }
         catch (Exception ex)
         {

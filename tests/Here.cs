@@ -80,6 +80,7 @@ class Here : IDisposable
     {
         foreach (Process p in servers) try { p.Kill(); } catch { }
         Environment.CurrentDirectory = before;
-        if (Environment.GetEnvironmentVariable("KEEP") == null) Process.Start("rm", "-rf " + Dir).WaitForExit();
+        // rm does not follow the links to stubs/.
+        Process.Start("rm", "-rf " + Dir).WaitForExit();
     }
 }
