@@ -51,10 +51,7 @@ class Here : IDisposable
     /// </summary>
     public string Serve(string folder, bool licence = false)
     {
-        TcpListener l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = FreePort();
         if (!licence) Directory.CreateDirectory(folder);
         servers.Add(Process.Start(new ProcessStartInfo("python3", licence
             ? Path.Combine(Stubs, "licserver.py") + " " + port + " licserver.log"
@@ -64,6 +61,16 @@ class Here : IDisposable
             try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); }
         }
         return "http://127.0.0.1:" + port + "/";
+    }
+
+    // A port on 127.0.0.1 that nothing listens on.
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public static T Get<T>(object o, string field)

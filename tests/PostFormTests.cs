@@ -20,8 +20,7 @@ public class PostFormTests
             Registry.LocalMachine.CreateSubKey(runOnce).Close();
             License.Server = h.Serve("", true);
             // Nothing answers the connect test until the Wi-Fi button is up.
-            TcpListenerPort(out int port);
-            Util.ConnectTest = "http://127.0.0.1:" + port + "/connecttest.txt";
+            Util.ConnectTest = "http://127.0.0.1:" + Here.FreePort() + "/connecttest.txt";
             Log.Files.Clear();
 
             PostForm f = null;
@@ -54,13 +53,5 @@ public class PostFormTests
             ui.Join(5000);
             License.Server = "";
         }
-    }
-
-    static void TcpListenerPort(out int port)
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
     }
 }
