@@ -453,12 +453,15 @@ class Job
     }
 
     /// <summary>
-    /// Removes the boot entry that step 5 made, if there is one.
+    /// Removes the boot entry that step 5 made, if there is one. Throws, keeping boot.id, while
+    /// bcdedit can't delete an entry that it still lists.
     /// </summary>
     public void UndoBoot()
     {
         if (Work == null || !File.Exists(BootIdFile)) return;
-        Util.RunLog(Tool("bcdedit.exe"), "/delete " + File.ReadAllText(BootIdFile).Trim() + " /cleanup");
+        string id = File.ReadAllText(BootIdFile).Trim(), o;
+        if (Util.RunLog(Tool("bcdedit.exe"), "/delete " + id + " /cleanup") != 0 && Util.Run(Tool("bcdedit.exe"), "/enum " + id, out o, 60000) <= 0)
+            throw new Exception("부팅 항목(" + id + ")을 지우지 못했습니다. 기록을 확인해 주세요.");
         File.Delete(BootIdFile);
     }
 

@@ -594,14 +594,16 @@ class MainForm : Form
     /// On No the timer resumes from the remaining seconds. On Yes it reverts the boot setup,
     /// reports a cancel step through License.Step, swaps the reboot buttons back for the stop
     /// button, resets steps 5 and 6 and re-enables the inputs so the user can start again.
+    /// If reverting fails it shows the error and stops there, with the timer still stopped.
     /// </summary>
     void UndoReboot()
     {
         if (rebootTimer != null) rebootTimer.Stop();
         if (MessageBox.Show(this, "재부팅을 취소하고 부팅 설정을 원래대로 돌릴까요?\n(받아 둔 파일은 남겨 두어 다음에 이어서 씁니다)", "LeoFmt", MessageBoxButtons.YesNo) != DialogResult.Yes)
         { rebootTimer.Start(); return; }
-        // A failure here does not stop the rest of the restore below.
-        try { job.UndoBoot(); } catch (Exception ex) { Log.W("되돌리기 오류: " + ex.Message); }
+        // A failure keeps the reboot buttons, so the user can try again or reboot.
+        try { job.UndoBoot(); }
+        catch (Exception ex) { Log.W("되돌리기 오류: " + ex.Message); lStatus.Text = "부팅 설정을 되돌리지 못했습니다."; MessageBox.Show(this, ex.Message, "LeoFmt"); return; }
         License.Step(job.LicKey, job.Hw, "cancel", "재부팅 취소", false);
         bReboot.Visible = false; bUndo.Visible = false; bStop.Visible = true;
         steps.Set(5, 0); steps.Set(6, 0);

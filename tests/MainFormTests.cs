@@ -1,4 +1,7 @@
+using System;
 using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -65,6 +68,36 @@ public class MainFormTests
             License.Step("LEOF-ABCD", "HW", "net", "연결됨", true);
             Assert.Equal("step\tnet\t연결됨\tLEOF-ABCD\n", h.Read("licserver.log"));
             License.Server = "";
+        }
+    }
+
+    [Fact]
+    public void CancelingTheRebootKeepsItWhenTheBootEntryCannotBeRemoved()
+    {
+        string path = Environment.GetEnvironmentVariable("PATH");
+        using (Here h = new Here())
+        using (MainForm f = new MainForm())
+        {
+            Job job = new Job { Work = @"W:\" };
+            string id = h.Write(@"W:\/CyreDex/boot.id", "{0e0e0e0e-0000-0000-0000-000000000001}");
+            typeof(MainForm).GetField("job", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, job);
+            Control input = Here.Get<Panel>(f, "left").Controls[0];
+            input.Enabled = false;
+            // bcdedit can't be started; the timer answers Yes to the question and closes the error.
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            Timer t = new Timer { Interval = 300 };
+            t.Tick += (o, e) => { for (int i = Application.OpenForms.Count - 1; i >= 0; i--) if (Application.OpenForms[i] != f) Application.OpenForms[i].DialogResult = DialogResult.Yes; };
+            t.Start();
+            try { Here.Call(f, "UndoReboot"); }
+            finally { t.Stop(); Environment.SetEnvironmentVariable("PATH", path); }
+            Assert.True(File.Exists(id));
+            Assert.False(input.Enabled);
+            Assert.Equal("부팅 설정을 되돌리지 못했습니다.", Here.Get<Label>(f, "lStatus").Text);
+            // Tried again, an entry that bcdedit no longer lists counts as removed.
+            t.Start();
+            try { Here.Call(f, "UndoReboot"); } finally { t.Stop(); }
+            Assert.False(File.Exists(id));
+            Assert.True(input.Enabled);
         }
     }
 }
