@@ -94,7 +94,7 @@ class MainForm : Form
         Panel top = Ui.Header(this,"LeoFmt","원클릭 자동 포맷 초기화");
         var warn = new Panel { Location = new Point(250, 8), Size = new Size(466, 54), BackColor = Color.FromArgb(253, 236, 234) };
         // Draws a 2-pixel border inset by one pixel so the whole stroke stays inside the panel.
-        warn.Paint += delegate(object s2, PaintEventArgs e2){ using (Pen p = new Pen(Ui.Bad, 2f)) e2.Graphics.DrawRectangle(p, 1, 1, warn.Width - 3, warn.Height - 3); };
+        warn.Paint += delegate(object s, PaintEventArgs e){ using (Pen p = new Pen(Ui.Bad, 2f)) e.Graphics.DrawRectangle(p, 1, 1, warn.Width - 3, warn.Height - 3); };
         warn.Controls.Add(new Label {
             Text = "⚠ 포맷하면 C: 드라이브의 모든 자료가 삭제됩니다",
             Font = new Font("Malgun Gothic",10.5f, FontStyle.Bold), ForeColor = Ui.Bad, BackColor = Color.Transparent,
@@ -126,7 +126,7 @@ class MainForm : Form
         left.Controls.Add(new Label { Text = "에디션", Location = new Point(44, 233), AutoSize = true });
         cEd = new ComboBox { Location = new Point(96, 229), Width = 180, DropDownStyle = ComboBoxStyle.DropDownList };
         lEd = new Label { Location = new Point(284, 227), Size = new Size(172, 30), ForeColor = Ui.Sub,
-            Font = new System.Drawing.Font("Malgun Gothic", 8f), Text = "기본값은 지금 PC 와 같은 에디션·언어" };
+            Font = new Font("Malgun Gothic", 8f), Text = "기본값은 지금 PC 와 같은 에디션·언어" };
         // Any edition change re-runs the activation hint in EdChanged.
         cEd.SelectedIndexChanged += delegate { EdChanged(); };
         left.Controls.Add(cLang); left.Controls.Add(cEd); left.Controls.Add(lEd);
@@ -163,9 +163,9 @@ class MainForm : Form
         bKey.Click += delegate { CheckKey(true); };
         tKey.MaxLength = 30;
         // Reformats the key with dashes on each edit; see AutoDash.
-        tKey.TextChanged += delegate(object s2, EventArgs e2) { AutoDash(); };
+        tKey.TextChanged += delegate(object s, EventArgs e) { AutoDash(); };
         // Enter runs the same check as the button, and the key press is swallowed.
-        tKey.KeyDown += delegate(object s2, KeyEventArgs e2) { if (e2.KeyCode == Keys.Return) { e2.SuppressKeyPress = true; CheckKey(true); } };
+        tKey.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; CheckKey(true); } };
         lKey = new Label { Location = new Point(24, 581), Size = new Size(426, 18), ForeColor = Ui.Sub,
             Text = "구매한 키(LEOF-XXXX-XXXX) 또는 관리자 비밀번호를 입력하세요" };
         left.Controls.Add(tKey); left.Controls.Add(bKey); left.Controls.Add(lKey);
@@ -418,11 +418,11 @@ class MainForm : Form
         { MessageBox.Show(this, "쓸 수 없는 계정 이름입니다. (20자 이하, 특수문자 / \\ [ ] : ; | = , + * ? < > \" @ 제외)", "LeoFmt"); return; }
         if (pc.OnBattery && MessageBox.Show(this, "배터리로 작동 중입니다. 진행 중 전원이 꺼지면 PC 가 부팅되지 않을 수 있습니다.\n충전기를 꽂고 진행하세요.\n\n그래도 계속할까요?", "LeoFmt", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
         if (!pc.Activated && MessageBox.Show(this, "이 PC 의 Windows 가 정품 인증되어 있지 않습니다(" + pc.ActText + ").\n초기화 후에도 정품 인증이 되지 않으며, 제품 키를 따로 넣어야 할 수 있습니다.\n\n그래도 계속할까요?", "LeoFmt", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        Pick ed2 = cEd.SelectedItem as Pick;
+        Pick ed = cEd.SelectedItem as Pick;
         // Warns only when the PC is activated and the chosen edition differs; an unactivated PC
         // already got the warning above.
-        if (ed2 != null && pc.Activated && !ed2.Id.Equals(pc.EditionId, StringComparison.OrdinalIgnoreCase) &&
-            MessageBox.Show(this, "지금 PC 는 " + Editions.Show(pc.EditionId) + " 로 정품 인증되어 있습니다.\n" + Editions.Show(ed2.Id) + " 로 설치하면 정품 인증이 되지 않을 수 있고, 그 에디션의 제품 키가 필요할 수 있습니다.\n\n그래도 " + Editions.Show(ed2.Id) + " 로 설치할까요?", "LeoFmt", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        if (ed != null && pc.Activated && !ed.Id.Equals(pc.EditionId, StringComparison.OrdinalIgnoreCase) &&
+            MessageBox.Show(this, "지금 PC 는 " + Editions.Show(pc.EditionId) + " 로 정품 인증되어 있습니다.\n" + Editions.Show(ed.Id) + " 로 설치하면 정품 인증이 되지 않을 수 있고, 그 에디션의 제품 키가 필요할 수 있습니다.\n\n그래도 " + Editions.Show(ed.Id) + " 로 설치할까요?", "LeoFmt", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
         // In admin mode lk stays empty, so job.LicKey and job.Hw are both empty.
         bool admin = License.IsAdmin(tKey.Text);
