@@ -468,13 +468,13 @@ class MainForm : Form
         job.LicKey = lk;
         job.Hw = admin ? "" : Hwid();
 
-        // These callbacks are called from the worker thread; each queues its UI change through Ui2
+        // These callbacks are called from the worker thread; each queues its UI change through OnUi
         // and returns without waiting.
-        job.Step = delegate(int i, int s) { Ui2(delegate { steps.Set(i, s); }); };
-        job.Status = delegate(string s) { Ui2(delegate { lStatus.Text = s; }); };
+        job.Step = delegate(int i, int s) { OnUi(delegate { steps.Set(i, s); }); };
+        job.Status = delegate(string s) { OnUi(delegate { lStatus.Text = s; }); };
         job.Progress = delegate(int v)
         {
-            Ui2(delegate
+            OnUi(delegate
             {
                 // A negative value switches to marquee; other values are clamped to 0..1000, so
                 // 1500 shows as full and -1 shows the marquee.
@@ -482,8 +482,8 @@ class MainForm : Form
                 else { bar.Style = ProgressBarStyle.Continuous; bar.Value = Math.Max(0, Math.Min(1000, v)); }
             });
         };
-        job.NeedNet = delegate(bool on) { Ui2(delegate { bWifi.Visible = on; }); };
-        // Ask must return the user's answer, so it uses blocking Invoke instead of Ui2, and the
+        job.NeedNet = delegate(bool on) { OnUi(delegate { bWifi.Visible = on; }); };
+        // Ask must return the user's answer, so it uses blocking Invoke instead of OnUi, and the
         // worker waits for the dialog.
         job.Ask = delegate(string q, string ti)
         {
@@ -503,7 +503,7 @@ class MainForm : Form
             try { job.Run(); ok = true; }
             catch (OperationCanceledException) { canceled = true; }
             catch (Exception) { }
-            Ui2(delegate { Finished(ok, canceled); });
+            OnUi(delegate { Finished(ok, canceled); });
         }) { IsBackground = true };
         worker.Start();
     }
@@ -512,7 +512,7 @@ class MainForm : Form
     /// Runs an action on the UI thread, queueing it when called from another thread; any exception,
     /// such as from a disposed window, is dropped.
     /// </summary>
-    void Ui2(Action a)
+    void OnUi(Action a)
     {
         try { if (InvokeRequired) BeginInvoke(a); else a(); } catch { }
     }

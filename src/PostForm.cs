@@ -3,7 +3,7 @@
  * one background thread, so the form stays responsive. The constructor builds the controls, reads
  * settings from the ini file and starts Work only after the window is shown. Work then runs
  * cleanup, network, activation, updates and final cleanup in a fixed order. Every screen change
- * from that thread goes through Ui2, and each phase is reported through Rp using the key and hw
+ * from that thread goes through OnUi, and each phase is reported through Rp using the key and hw
  * values from the ini file. The busy and needReboot flags are shared between the worker thread and
  * the UI thread.
  */
@@ -115,8 +115,8 @@ internal class PostForm : Form
         try { Directory.CreateDirectory(@"C:\CyreDex\logs"); } catch { }
         Log.Files.Add(@"C:\CyreDex\logs\post_log.txt");
         // Log lines can come from the worker thread, so appending to the box is routed through
-        // Ui2.
-        Log.Sink = line => Ui2(() => { tLog.AppendText(line + "\r\n"); });
+        // OnUi.
+        Log.Sink = line => OnUi(() => { tLog.AppendText(line + "\r\n"); });
         try
         {
             foreach (string ln in File.ReadAllLines(@"C:\CyreDex\cyredex.ini", System.Text.Encoding.UTF8))
@@ -141,7 +141,7 @@ internal class PostForm : Form
         };
     }
 
-    private void Ui2(Action a)
+    private void OnUi(Action a)
     {
         // BeginInvoke queues the action without waiting. Exceptions, such as posting after the
         // handle is gone, are swallowed.
@@ -150,9 +150,9 @@ internal class PostForm : Form
     private void S(string s)
     {
         Log.W(s);
-        Ui2(() => { lStatus.Text = s; });
+        OnUi(() => { lStatus.Text = s; });
     }
-    private void St(int i, int v) { Ui2(() => steps.Set(i, v)); }
+    private void St(int i, int v) { OnUi(() => steps.Set(i, v)); }
     // 라이선스 서버에 진행 단계와 현재 상황을 기록 (키가 없으면 건너뜀)
     private void Rp(string code, string msg, bool wait = true)
     {
@@ -165,7 +165,7 @@ internal class PostForm : Form
     }
     private void Pg(int v)
     {
-        Ui2(() =>
+        OnUi(() =>
         {
             // A negative value switches to marquee for phases of unknown length. Other values are
             // clamped, so 1200 shows as 1000.
@@ -237,13 +237,13 @@ internal class PostForm : Form
         // that, work continues offline.
         while (!Util.Online())
         {
-            Ui2(() => { bWifi.Visible = true; });
+            OnUi(() => { bWifi.Visible = true; });
             S("인터넷에 연결되지 않았습니다. [Wi-Fi 연결 열기]로 연결해 주세요. (" + sec + "초 대기)");
             Thread.Sleep(5000);
             sec += 5;
             if (sec >= 600) { S("인터넷 연결 없이 계속합니다. (업데이트는 나중에 직접 해 주세요)"); break; }
         }
-        Ui2(() => { bWifi.Visible = false; });
+        OnUi(() => { bWifi.Visible = false; });
         // Checks again after the loop, so a connection made at the last moment still counts.
         bool online = Util.Online();
         // 쓰고 남은 Wi-Fi 프로필은 지운다
@@ -364,7 +364,7 @@ internal class PostForm : Form
         // Cleared before the UI update is queued, so a close after the button is enabled is never
         // blocked.
         busy = false;
-        Ui2(() =>
+        OnUi(() =>
         {
             lBig.Text = "초기화 완료! 새 Windows 를 사용할 수 있습니다";
             lBig.ForeColor = Ui.Ok;
