@@ -3,9 +3,9 @@
  * one background thread, so the form stays responsive. The constructor builds the controls, reads
  * settings from the ini file and starts Work only after the window is shown. Work then runs
  * cleanup, network, activation, updates and final cleanup in a fixed order. Every screen change
- * from that thread goes through OnUi, and each phase is reported through Rp using the key and hw
- * values from the ini file. The busy and needReboot flags are shared between the worker thread and
- * the UI thread.
+ * from that thread goes through OnUi, and each phase is reported through Report using the key
+ * and hw values from the ini file. The busy and needReboot flags are shared between the worker
+ * thread and the UI thread.
  */
 using System;
 using System.Collections.Generic;
@@ -86,7 +86,7 @@ internal class PostForm : Form
         steps.Size = new Size(592, 126);
         Controls.Add(steps);
 
-        // A maximum of 1000 lets Pg take per-mille values.
+        // A maximum of 1000 lets Progress take per-mille values.
         bar = new ProgressBar { Location = new Point(24, 262), Size = new Size(592, 18), Maximum = 1000 };
         lStatus = new Label { Location = new Point(24, 286), Size = new Size(592, 36), Text = "" };
         tLog = new TextBox
@@ -147,14 +147,14 @@ internal class PostForm : Form
         // handle is gone, are swallowed.
         try { if (InvokeRequired) BeginInvoke(a); else a(); } catch { }
     }
-    private void S(string s)
+    private void Say(string s)
     {
         Log.W(s);
         OnUi(() => { lStatus.Text = s; });
     }
-    private void St(int i, int v) { OnUi(() => steps.Set(i, v)); }
+    private void Step(int i, int v) { OnUi(() => steps.Set(i, v)); }
     // 라이선스 서버에 진행 단계와 현재 상황을 기록 (키가 없으면 건너뜀)
-    private void Rp(string code, string msg, bool wait = true)
+    private void Report(string code, string msg, bool wait = true)
     {
         string k; string h;
         ini.TryGetValue("key", out k); ini.TryGetValue("hw", out h);
@@ -163,7 +163,7 @@ internal class PostForm : Form
         if (String.IsNullOrEmpty(k)) return;
         License.Step(k, String.IsNullOrEmpty(h) ? License.Hwid() : h, code, msg, wait);
     }
-    private void Pg(int v)
+    private void Progress(int v)
     {
         OnUi(() =>
         {
@@ -208,16 +208,16 @@ internal class PostForm : Form
             if (!File.Exists(@"C:\CyreDex\setupcomplete_log.txt")
                 && File.Exists(@"C:\CyreDex\cleanup.ps1"))
             {
-                S("임시 설치 공간을 정리하는 중...");
+                Say("임시 설치 공간을 정리하는 중...");
                 Util.RunLog(Path.Combine(Util.Sys32, @"WindowsPowerShell\v1.0\powershell.exe"),
                     @"-NoProfile -ExecutionPolicy Bypass -File C:\CyreDex\cleanup.ps1");
             }
         }
         catch (Exception ex) { Log.W("정리 오류: " + ex.Message); }
 
-        St(0, 1);
-        Pg(-1);
-        Rp("post", "");
+        Step(0, 1);
+        Progress(-1);
+        Report("post", "");
         // 인터넷이 안 되면 저장해 둔 Wi-Fi 프로필을 등록합니다.
         if (!Util.Online())
         {
@@ -238,21 +238,21 @@ internal class PostForm : Form
         while (!Util.Online())
         {
             OnUi(() => { bWifi.Visible = true; });
-            S("인터넷에 연결되지 않았습니다. [Wi-Fi 연결 열기]로 연결해 주세요. (" + sec + "초 대기)");
+            Say("인터넷에 연결되지 않았습니다. [Wi-Fi 연결 열기]로 연결해 주세요. (" + sec + "초 대기)");
             Thread.Sleep(5000);
             sec += 5;
-            if (sec >= 600) { S("인터넷 연결 없이 계속합니다. (업데이트는 나중에 직접 해 주세요)"); break; }
+            if (sec >= 600) { Say("인터넷 연결 없이 계속합니다. (업데이트는 나중에 직접 해 주세요)"); break; }
         }
         OnUi(() => { bWifi.Visible = false; });
         // Checks again after the loop, so a connection made at the last moment still counts.
         bool online = Util.Online();
         // 쓰고 남은 Wi-Fi 프로필은 지운다
         try { if (Directory.Exists(@"C:\CyreDex\wifi")) Directory.Delete(@"C:\CyreDex\wifi", true); } catch { }
-        St(0, online ? 2 : 3);
-        if (online) { S("인터넷 연결됨"); Rp("net", ""); }
+        Step(0, online ? 2 : 3);
+        if (online) { Say("인터넷 연결됨"); Report("net", ""); }
 
         // 정품 인증 확인
-        St(1, 1);
+        Step(1, 1);
         bool actd = false;
         try
         {
@@ -260,7 +260,7 @@ internal class PostForm : Form
             // read the current state.
             if (online)
             {
-                S("정품 인증을 확인하는 중...");
+                Say("정품 인증을 확인하는 중...");
                 string o;
                 Util.Run(Path.Combine(Util.Sys32, "cscript.exe"),
                     "//nologo " + Path.Combine(Util.Sys32, "slmgr.vbs") + " /ato", out o, 180000);
@@ -276,16 +276,16 @@ internal class PostForm : Form
             }
         }
         catch (Exception ex) { Log.W("정품 확인 오류: " + ex.Message); }
-        S(actd ? "정품 인증됨" : "정품 인증이 아직 안 됐습니다. (디지털 라이선스는 인터넷 연결 후 잠시 뒤 자동 인증될 수 있습니다)");
-        Rp("activate", actd ? "정품 인증됨" : "정품 인증 안 됨");
-        St(1, actd ? 2 : 3);
+        Say(actd ? "정품 인증됨" : "정품 인증이 아직 안 됐습니다. (디지털 라이선스는 인터넷 연결 후 잠시 뒤 자동 인증될 수 있습니다)");
+        Report("activate", actd ? "정품 인증됨" : "정품 인증 안 됨");
+        Step(1, actd ? 2 : 3);
 
         // Windows 업데이트 (드라이버 포함)
         bool doUpdate = !ini.ContainsKey("update") || ini["update"] != "0";
-        St(2, 1);
+        Step(2, 1);
         // Runs whether or not the machine is online, because it uses only local files.
         InstallBackupDrivers();   // ① 백업한 드라이버가 윈도우 업데이트보다 먼저
-        if (doUpdate && online) Rp("update", "업데이트 찾는 중");
+        if (doUpdate && online) Report("update", "업데이트 찾는 중");
         if (doUpdate && online)
         {
             try
@@ -297,25 +297,25 @@ internal class PostForm : Form
                 if (miss.Count > 0)
                 {
                     // ② 아직 드라이버가 없는 장치가 있으면 드라이버 업데이트만 한 번 더 찾는다
-                    S("드라이버가 없는 장치가 있어 드라이버 업데이트를 한 번 더 찾습니다...");
+                    Say("드라이버가 없는 장치가 있어 드라이버 업데이트를 한 번 더 찾습니다...");
                     WindowsUpdate("IsInstalled=0 and Type='Driver'");
                 }
-                St(2, 2);
+                Step(2, 2);
             }
             catch (Exception ex)
             {
                 // Logs the whole exception, including the stack, not just the message.
                 Log.W("업데이트 오류: " + ex);
-                S("업데이트 중 오류가 났습니다. 나중에 설정 > Windows 업데이트에서 다시 해 주세요.");
-                St(2, 3);
+                Say("업데이트 중 오류가 났습니다. 나중에 설정 > Windows 업데이트에서 다시 해 주세요.");
+                Step(2, 3);
             }
         }
         else
         {
-            S(doUpdate ? "인터넷이 없어 업데이트를 건너뜁니다." : "업데이트는 선택하지 않았습니다.");
+            Say(doUpdate ? "인터넷이 없어 업데이트를 건너뜁니다." : "업데이트는 선택하지 않았습니다.");
             // Skipping by choice marks the row done (2). Skipping for lack of internet marks it
             // failed (3).
-            St(2, doUpdate ? 3 : 2);
+            Step(2, doUpdate ? 3 : 2);
         }
         // 드라이버가 없는 장치
         List<string> missing = MissingDevices();
@@ -327,7 +327,7 @@ internal class PostForm : Form
         {
             Log.W(missingText);
             foreach (string mn in missing) Log.W("  - " + mn);
-            Rp("update", missingText);   // 부족한 드라이버가 몇 개인지가 가장 강력한 진단값
+            Report("update", missingText);   // 부족한 드라이버가 몇 개인지가 가장 강력한 진단값
         }
         else Log.W("모든 장치에 드라이버가 설치됨");
 
@@ -336,9 +336,9 @@ internal class PostForm : Form
         catch { }
 
         // 마무리
-        St(3, 1);
+        Step(3, 1);
         // Reported before the done call. It tells the server whether a restart is still pending.
-        Rp("finish", needReboot ? "업데이트 마무리에 다시 시작 필요" : "");
+        Report("finish", needReboot ? "업데이트 마무리에 다시 시작 필요" : "");
         string ky; ini.TryGetValue("key", out ky);
         if (!String.IsNullOrEmpty(ky))
         {
@@ -359,8 +359,8 @@ internal class PostForm : Form
                 if (k != null) k.SetValue("CyreDexClean", "cmd /c del /f /q \"C:\\CyreDex\\CyreDex.exe\"");
         }
         catch { }
-        St(3, 2);
-        Pg(1000);
+        Step(3, 2);
+        Progress(1000);
         // Cleared before the UI update is queued, so a close after the button is enabled is never
         // blocked.
         busy = false;
@@ -384,9 +384,9 @@ internal class PostForm : Form
         string dir = @"C:\CyreDex\drivers";
         // If no drivers were backed up, nothing is done and no report is sent.
         if (!Directory.Exists(dir)) return;
-        S("백업한 드라이버를 설치하는 중... (몇 분 걸릴 수 있음)");
-        Rp("update", "백업한 드라이버 설치");
-        Pg(-1);
+        Say("백업한 드라이버를 설치하는 중... (몇 분 걸릴 수 있음)");
+        Report("update", "백업한 드라이버 설치");
+        Progress(-1);
         // Counted before and after the install, so the status line shows the change, for example 6
         // → 1.
         int before = MissingDevices().Count;
@@ -395,7 +395,7 @@ internal class PostForm : Form
         Util.RunLog(Path.Combine(Util.Sys32, "pnputil.exe"), "/add-driver \"" + dir + "\\*.inf\" /subdirs /install");
         Util.RunLog(Path.Combine(Util.Sys32, "pnputil.exe"), "/scan-devices");
         Thread.Sleep(5000);
-        S("드라이버 설치: 드라이버 없는 장치 " + before + "개 → " + MissingDevices().Count + "개");
+        Say("드라이버 설치: 드라이버 없는 장치 " + before + "개 → " + MissingDevices().Count + "개");
     }
 
     private static List<string> MissingDevices()
@@ -424,8 +424,8 @@ internal class PostForm : Form
 
     private void WindowsUpdate(string criteria)
     {
-        S("업데이트를 찾는 중... (몇 분 걸릴 수 있음)");
-        Pg(-1);
+        Say("업데이트를 찾는 중... (몇 분 걸릴 수 있음)");
+        Progress(-1);
         // Late-bound COM through dynamic, so no interop assembly is referenced. A missing ProgID
         // throws, and Work catches it.
         dynamic session = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session"));
@@ -436,7 +436,7 @@ internal class PostForm : Form
         int total = list.Count;
         Log.W("업데이트 " + total + "개");
         // Returns before any progress value is set, so the bar stays in marquee mode.
-        if (total == 0) { S("설치할 업데이트가 없습니다."); return; }
+        if (total == 0) { Say("설치할 업데이트가 없습니다."); return; }
         int done = 0;
         // 항목마다 하나씩 받고 설치한다
         for (int i = 0; i < total; i++)
@@ -453,16 +453,16 @@ internal class PostForm : Form
                 dynamic coll = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.UpdateColl"));
                 coll.Add(u);
 
-                S("(" + (i + 1) + "/" + total + ") 받는 중: " + title);
-                Rp("update", (i + 1) + "/" + total + " " + title);
+                Say("(" + (i + 1) + "/" + total + ") 받는 중: " + title);
+                Report("update", (i + 1) + "/" + total + " " + title);
                 // Progress is the share of items already started, for example item 3 of 8 gives
                 // 2*1000/8 = 250.
-                Pg(i * 1000 / total);
+                Progress(i * 1000 / total);
                 dynamic downloader = session.CreateUpdateDownloader();
                 downloader.Updates = coll;
                 downloader.Download();
 
-                S("(" + (i + 1) + "/" + total + ") 설치 중: " + title);
+                Say("(" + (i + 1) + "/" + total + ") 설치 중: " + title);
                 dynamic installer = session.CreateUpdateInstaller();
                 installer.Updates = coll;
                 dynamic inst = installer.Install();
@@ -479,7 +479,7 @@ internal class PostForm : Form
                 Log.W("  " + title + " 실패: " + ex.Message);
             }
         }
-        S("업데이트 " + done + "/" + total + "개 설치" + (needReboot ? " (다시 시작 필요)" : ""));
+        Say("업데이트 " + done + "/" + total + "개 설치" + (needReboot ? " (다시 시작 필요)" : ""));
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
