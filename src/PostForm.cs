@@ -62,7 +62,7 @@ internal class PostForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         // Keeps the window above others while work runs. The final UI step clears it.
         TopMost = true;
-        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         Ui.Header(this, "CyreDex", "새 Windows 마무리 중 · 창을 닫지 마세요");
 
         lBig = new Label
@@ -322,7 +322,7 @@ internal class PostForm : Form
         // Names at most five devices. For 7 missing devices the text says 7, lists five names and
         // adds the suffix.
         missingText = missing.Count == 0 ? "" :
-            "드라이버가 없는 장치 " + missing.Count + "개: " + String.Join(", ", missing.ToArray().Take(5)) + (missing.Count > 5 ? " 외" : "");
+            "드라이버가 없는 장치 " + missing.Count + "개: " + String.Join(", ", missing.Take(5)) + (missing.Count > 5 ? " 외" : "");
         if (missing.Count > 0)
         {
             Log.W(missingText);
